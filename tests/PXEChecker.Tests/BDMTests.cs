@@ -52,7 +52,6 @@ public class BDMTests : IDisposable
         image[CatalogLba * 2048] = 1;
         Put(image, CatalogLba * 2048 + 4, Encoding.ASCII.GetBytes("OBROTRO/PVS"));
 
-        PutBootStrap(image, 0, Encoding.ASCII.GetBytes("OBROTRO/PV"));
         PutBootStrap(image, 38, new byte[] { 10, 0, 0, 5, 0x90, 0x1F });      // client 10.0.0.5:8080
         PutBootStrap(image, 760, new byte[] { 10, 0, 0, 44 });                // fourth login server
         PutBootStrap(image, 772, BitConverter.GetBytes((ushort)6904));
