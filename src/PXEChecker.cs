@@ -197,7 +197,7 @@ public class BDM
     {
         bool brval = false;
         int nIsoLength = 0;
-        int nOffsetToDataBuffer = 0;
+        long nOffsetToDataBuffer = 0;
         byte[] bufRead; //Buffer of 2048 bytes to contain read from iso file
 
         if (!File.Exists(ISOFileName))
@@ -246,9 +246,9 @@ public class BDM
             return brval;
         }
 
-        //Check for Boot record LBA at 0x47 (byte within volume descriptor)
+        //Check for Boot record LBA at 0x47 (4 bytes, little-endian, within volume descriptor)
         //Specifies LBA of boot record volume descriptor in sectors beginning at 0
-        int nBootRecLba = bufRead[0x47];
+        long nBootRecLba = System.BitConverter.ToUInt32(bufRead, 0x47);
 
         //Read boot record at lba = nBootRecLba
         byte[] bootRecBuf;

@@ -102,6 +102,7 @@ public class BDMTests : IDisposable
     [InlineData(ImageLength, BootRecordOffset + 6, 2)]           // version not 1
     [InlineData(ImageLength, BootRecordOffset + 7, (byte)'X')]   // boot system ID not El Torito
     [InlineData(ImageLength, BootRecordOffset + 0x47, 24)]       // catalog LBA past the end of the file
+    [InlineData(ImageLength, BootRecordOffset + 0x48, 1)]        // catalog LBA 275: its second byte counts
     [InlineData(ImageLength, CatalogLba * 2048 + 15, (byte)'X')] // catalog ID "OBROTRO/PVSX"
     public void InvalidImageDoesNotValidate(int length, int offset, byte value)
     {
