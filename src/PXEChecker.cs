@@ -246,37 +246,37 @@ public class BDM
             return brval;
         }
 
-        //Check for Boot record LBA at 0x47 (4 bytes, little-endian, within volume descriptor)
-        //Specifies LBA of boot record volume descriptor in sectors beginning at 0
-        long nBootRecLba = System.BitConverter.ToUInt32(bufRead, 0x47);
+        //Check for Boot catalog LBA at 0x47 (4 bytes, little-endian, within volume descriptor)
+        //Specifies LBA of boot catalog in sectors beginning at 0
+        long nBootCatalogLba = System.BitConverter.ToUInt32(bufRead, 0x47);
 
-        //Read boot record at lba = nBootRecLba
-        byte[] bootRecBuf;
+        //Read boot catalog at lba = nBootCatalogLba
+        byte[] bootCatalogBuf;
         string cBootString;
 
         using (FileStream fs = new FileStream(ISOFileName, FileMode.Open, FileAccess.Read))
         {
             nIsoLength = (int)fs.Length;
 
-            //Get boot record
-            nOffsetToDataBuffer = 2048 * nBootRecLba;
+            //Get boot catalog
+            nOffsetToDataBuffer = 2048 * nBootCatalogLba;
             if (nIsoLength <= nOffsetToDataBuffer)
             {
                 return brval;
             }
 
             fs.Seek(nOffsetToDataBuffer, SeekOrigin.Begin);
-            bootRecBuf = new byte[2048];
-            fs.Read(bootRecBuf, 0, 2048);
+            bootCatalogBuf = new byte[2048];
+            fs.Read(bootCatalogBuf, 0, 2048);
 
             fs.Close();
         }
 
         //End the buffer with 0
-        bootRecBuf[28] = 0;
+        bootCatalogBuf[28] = 0;
 
         // The comparison is exact; trailing text before byte 28 makes the check fail.
-        cBootString = ReadNulTerminatedString(bootRecBuf, 4, bootRecBuf.Length - 4);
+        cBootString = ReadNulTerminatedString(bootCatalogBuf, 4, bootCatalogBuf.Length - 4);
 
         if (!cBootString.Equals("OBROTRO/PVS"))
         {
