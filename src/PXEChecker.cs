@@ -519,32 +519,32 @@ public class BDM
 
         // Boot device config is a 1-byte mode, a 48-byte domain name, two 4-byte DNS addresses and
         // a 16-byte server name.
-        byte[] bufPopBootDevConfig = new byte[48];
+        byte[] bufDomainName = new byte[48];
 
         byte cMode = bootStrapBytes[nBSIdx++];
 
         String cDomainName;
         for (int jj = 0; jj < 48; jj++)
         {
-            bufPopBootDevConfig[jj] = bootStrapBytes[nBSIdx];
+            bufDomainName[jj] = bootStrapBytes[nBSIdx];
             nBSIdx += 1;
         }
         // Decoded only up to the first NUL within the 48 bytes; a field with no NUL yields all 48
         // bytes.
-        cDomainName = ReadNulTerminatedString(bufPopBootDevConfig, 0, bufPopBootDevConfig.Length);
+        cDomainName = ReadNulTerminatedString(bufDomainName, 0, bufDomainName.Length);
 
         UInt32 ulDNSip1 = System.BitConverter.ToUInt32(bootStrapBytes, nBSIdx); nBSIdx += 4;
         UInt32 ulDNSip2 = System.BitConverter.ToUInt32(bootStrapBytes, nBSIdx); nBSIdx += 4;
 
-        byte[] bufPopBootDevConfig1 = new byte[16];
+        byte[] bufServerName = new byte[16];
         String cServer;
 
         for (int jj = 0; jj < 16; jj++)
         {
-            bufPopBootDevConfig1[jj] = bootStrapBytes[nBSIdx];
+            bufServerName[jj] = bootStrapBytes[nBSIdx];
             nBSIdx += 1;
         }
-        cServer = ReadNulTerminatedString(bufPopBootDevConfig1, 0, bufPopBootDevConfig1.Length);
+        cServer = ReadNulTerminatedString(bufServerName, 0, bufServerName.Length);
 
         BootStrapObj.BootDeviceConfig = new BOOT_DEVICE_CONFIG_CLASS(cMode, cDomainName, ulDNSip1, ulDNSip2, cServer);
 
