@@ -193,7 +193,7 @@ public class BDM
     }
 
     // Check that the iso file holds an El Torito boot record carrying the bootstrap signature
-    unsafe public bool ValidateISOFile()
+    public bool ValidateISOFile()
     {
         bool brval = false;
         int nIsoLength = 0;
@@ -288,7 +288,7 @@ public class BDM
     }
 
     // Parse out BootStrap structure from iso file and populate BootStrapObj
-    unsafe public int ExtractBootStrapFromIsoFile()
+    public int ExtractBootStrapFromIsoFile()
     {
         byte[] bufRead;           //Buffer to contain file contents read from iso file
         byte[] bootStrapBytes;    //Buffer of 1024 bytes to contain bootstrap struct from Boot Record
